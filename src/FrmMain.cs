@@ -2,10 +2,10 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using DorbeVex.Client.Library.Tools;
 using DorbeVex.Client.Library.UI;
 using DorbeVex.Common;
 using DorbeVex.Common.Logging;
+using VALSAFENOnlineBackup.Common;
 
 namespace EvriTro
 {
@@ -194,7 +194,7 @@ namespace EvriTro
 		private void cmMenu_Popup(object sender, EventArgs e)
 		{
 			// menuItem1 is shown only while the upload agent is not running.
-			var runAsUserIsAllowed = !ProcessHelper.IsUploadAgentRunning();
+			var runAsUserIsAllowed = !ValsafenUploadAgentProcess.ValsafenUploadAgentIsRuning;
 
 			menuItem1.Visible = runAsUserIsAllowed;
 		}
