@@ -41,22 +41,22 @@ namespace EvriTro.Tests
 		/// <summary>
 		/// Creates the file and, unless protect is false, its live-protected row in tbl_protect.
 		/// </summary>
-		public string File(string name, bool protect = true, DateTime? lastProtectDate = null, DateTime? modDate = null)
+		public string File(string name, bool protect = true, DateTime? lastProtectDate = null)
 		{
 			var fileName = Path.Combine(Folder, name);
 			Directory.CreateDirectory(Path.GetDirectoryName(fileName));
 			System.IO.File.WriteAllText(fileName, "data");
 			if (protect)
 			{
-				Protect(fileName, lastProtectDate, modDate);
+				Protect(fileName, lastProtectDate);
 			}
 			return fileName;
 		}
 
-		public void Protect(string fileName, DateTime? lastProtectDate = null, DateTime? modDate = null)
+		public void Protect(string fileName, DateTime? lastProtectDate = null)
 		{
-			DB.Config().ExecuteNonQuery("INSERT INTO tbl_protect (tUsername, tFname, bLiveProtect, dLastprotecdate, dModDate) VALUES (?, ?, 1, ?, ?)",
-				Login, fileName, lastProtectDate, modDate);
+			DB.Config().ExecuteNonQuery("INSERT INTO tbl_protect (tUsername, tFname, bLiveProtect, dLastprotecdate) VALUES (?, ?, 1, ?)",
+				Login, fileName, lastProtectDate);
 		}
 
 		public DataRow[] Queued()
@@ -98,9 +98,9 @@ namespace EvriTro.Tests
 			Assert.Equal(0, rename(oldName, newName));
 		}
 
-		public static void WaitFor(Func<bool> condition, int seconds = 15)
+		public static void WaitFor(Func<bool> condition)
 		{
-			var end = DateTime.Now.AddSeconds(seconds);
+			var end = DateTime.Now.AddSeconds(15);
 			while (!condition() && DateTime.Now < end)
 			{
 				Thread.Sleep(100);
