@@ -86,7 +86,7 @@ namespace EvriTro.Tests
 			return QueuedNames();
 		}
 
-		[DllImport("libc", SetLastError = true)]
+		[DllImport("libc")]
 		private static extern int rename(string oldName, string newName);
 
 		/// <summary>

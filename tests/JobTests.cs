@@ -139,8 +139,9 @@ namespace EvriTro.Tests
 				fixture.Engine.WriteFolderAndStartLiveProtect(Path.Combine(fixture.Folder, "tree"));
 
 				Assert.Equal(new[] { top, nested }, fixture.QueuedNames());
-				Assert.Equal(DateTime.MinValue, (DateTime)fixture.Queued()[0]["dLastprotecdate"]);
-				Assert.Equal(DateTime.MinValue, (DateTime)fixture.Queued()[0]["dModDate"]);
+				var row = fixture.Queued()[0];
+				Assert.Equal(DateTime.MinValue, (DateTime)row["dLastprotecdate"]);
+				Assert.Equal(DateTime.MinValue, (DateTime)row["dModDate"]);
 			}
 		}
 	}
