@@ -77,10 +77,13 @@ namespace EvriTro
 				}
 
 				// The unwatch loop below works on this copy of the watched names rather than on
-				// the watcher's own list.
-				foreach (string fileName in fileWatcher.GetWatchFileList.Keys)
+				// the watcher's own list, taken under the lock that the watcher changes it under.
+				lock (fileWatcher.GetWatchFileList)
 				{
-					oldFileNames.Add(fileName, null);
+					foreach (string fileName in fileWatcher.GetWatchFileList.Keys)
+					{
+						oldFileNames.Add(fileName, null);
+					}
 				}
 
 				foreach (string fileName in oldFileNames.Keys)

@@ -66,57 +66,65 @@ namespace EvriTro
 		#region PUBLIC METHODS...
 		public void WatchFile(string fileName)
 		{
-			//Check if the file is already being watched
-			if (_watchedFiles.Keys.Cast<string>().Any(watchedFile => watchedFile.ToLower() == fileName.ToLower()))
+			// Watcher events and their waits run on pool threads, so the table is changed under
+			// its own lock.
+			lock (_watchedFiles)
 			{
-				return;
-			}
-			//Load the file attributes
-			var fInfo = new FileInfo(fileName);
-			// The comparison is case-sensitive, so only lower-case .xls and .xlsx extensions are
-			// tracked as spreadsheets.
-			if (fInfo.Extension == ".xls" || fInfo.Extension == ".xlsx")
-			{
-				if (!_excelFiles.ContainsKey(fileName))
+				//Check if the file is already being watched
+				if (_watchedFiles.Keys.Cast<string>().Any(watchedFile => watchedFile.ToLower() == fileName.ToLower()))
 				{
-					_excelFiles.Add(fileName, null);
+					return;
 				}
+				//Load the file attributes
+				var fInfo = new FileInfo(fileName);
+				// The comparison is case-sensitive, so only lower-case .xls and .xlsx extensions are
+				// tracked as spreadsheets.
+				if (fInfo.Extension == ".xls" || fInfo.Extension == ".xlsx")
+				{
+					if (!_excelFiles.ContainsKey(fileName))
+					{
+						_excelFiles.Add(fileName, null);
+					}
+				}
+				//Create the instance
+				var fsw = new FileSystemWatcher
+				{
+					//Folder where file is
+					Path = fInfo.DirectoryName,
+
+					//File name to be watched
+					Filter = fInfo.Name
+				};
+
+				//Add CallBack Functions
+				fsw.Changed += OnFileChanged;
+				fsw.Deleted += OnFileDeleted;
+				fsw.Renamed += OnFileRenamed;
+
+				//Start the Service
+				fsw.EnableRaisingEvents = true;
+
+				//Add it to Hash Table
+				_watchedFiles.Add(fileName, fsw);
 			}
-			//Create the instance
-			var fsw = new FileSystemWatcher
-			{
-				//Folder where file is
-				Path = fInfo.DirectoryName,
-
-				//File name to be watched
-				Filter = fInfo.Name
-			};
-
-			//Add CallBack Functions
-			fsw.Changed += OnFileChanged;
-			fsw.Deleted += OnFileDeleted;
-			fsw.Renamed += OnFileRenamed;
-
-			//Start the Service
-			fsw.EnableRaisingEvents = true;
-
-			//Add it to Hash Table
-			_watchedFiles.Add(fileName, fsw);
 		}
 
 		public void UnwatchFile(string fileName)
 		{
 			FileSystemWatcher fswRemoved = null;
-			foreach (string file in _watchedFiles.Keys)
+			lock (_watchedFiles)
 			{
-				// Matching is case-insensitive; at most one entry is removed, and the loop stops
-				// before the changed collection is enumerated again.
-				if (file.ToLower() != fileName.ToLower())
-					continue;
-				fswRemoved = (FileSystemWatcher)_watchedFiles[file];
-				fswRemoved.EnableRaisingEvents = false;
-				_watchedFiles.Remove(file);
-				break;
+				foreach (string file in _watchedFiles.Keys)
+				{
+					// Matching is case-insensitive; at most one entry is removed, and the loop stops
+					// before the changed collection is enumerated again.
+					if (file.ToLower() != fileName.ToLower())
+						continue;
+					fswRemoved = (FileSystemWatcher)_watchedFiles[file];
+					fswRemoved.EnableRaisingEvents = false;
+					_watchedFiles.Remove(file);
+					break;
+				}
 			}
 		}
 
@@ -267,7 +275,10 @@ namespace EvriTro
 			else
 			{
 				//Stop the execution...
-				if (newFInfo.Extension == ".tmp" || !_watchedFiles.Contains(oldFInfo.FullName)) return;
+				lock (_watchedFiles)
+				{
+					if (newFInfo.Extension == ".tmp" || !_watchedFiles.Contains(oldFInfo.FullName)) return;
+				}
 				// The new name is watched before the old watcher is dropped, so a later rename is
 				// still reported in between.
 				WatchFile(args.FullPath);

@@ -87,6 +87,26 @@ namespace EvriTro.Tests
 		}
 
 		[Fact]
+		public void SpreadsheetsRenamedTogether_AreAllWatchedUnderTheirNewNames()
+		{
+			// Their waits end together on pool threads, which watch and unwatch at the same time.
+			using (var fixture = new Fixture())
+			{
+				var names = Enumerable.Range(0, 40).Select(i => fixture.File(i + ".xls")).ToArray();
+				fixture.Manager.Initialize();
+
+				foreach (var name in names)
+				{
+					Fixture.Rename(name, name + "x");
+				}
+
+				Assert.Equal(40, fixture.WaitQueued(40).Length);
+				Assert.All(names, name => Assert.True(fixture.Watched(name + "x")));
+				Assert.All(names, name => Assert.False(fixture.Watched(name)));
+			}
+		}
+
+		[Fact]
 		public void CaseInsensitiveTable_ContainsAndRemoveIgnoreCase()
 		{
 			var table = new CaseInsensitiveStringHashTable { { "/Folder/File.DOC", null } };
