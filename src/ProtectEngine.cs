@@ -71,7 +71,10 @@ namespace EvriTro
             // to the database queue.
             if (ValsafenUploadAgentProcess.ValsafenUploadAgentIsRuning)
             {
-                _filesToProtect.Add(fileName);
+                lock (_filesToProtect)
+                {
+                    _filesToProtect.Add(fileName);
+                }
                 Program.Log.Info("File [{0}] was added to strings collection", fileName);
             }
             else

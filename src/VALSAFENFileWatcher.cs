@@ -453,13 +453,18 @@ namespace EvriTro
 					filesToProtect.CopyTo(files, 0);
 					Program.Log.Debug("Writing files into LiveBackup: [{0}]", string.Join("; ", files));
 				}
-				foreach (string file in filesToProtect)
+				// ProtectEngine adds to the same list from watcher threads under this lock, so no
+				// name is added between the writes and the Clear.
+				lock (filesToProtect)
 				{
-					LiveProtect.WriteFileIntoLiveBackup(file, Program.Login);
+					foreach (string file in filesToProtect)
+					{
+						LiveProtect.WriteFileIntoLiveBackup(file, Program.Login);
 
+					}
+					Program.Log.Info("Clear FilesToProtect list");
+					filesToProtect.Clear();
 				}
-				Program.Log.Info("Clear FilesToProtect list");
-				filesToProtect.Clear();
 			}
 
 			try
