@@ -489,6 +489,7 @@ namespace EvriTro
 		void OnExited(object sender, EventArgs e)
 		{
 			Program.Log.Info("ValsafenUploadAgent process Exit");
+			((Process)sender).Dispose();
 			// Files queued while the agent was running are still in the list; Start runs again to
 			// write them and launch a new agent, repeating until the list is empty on exit.
 			if (filesToProtect != null && filesToProtect.Count > 0)
