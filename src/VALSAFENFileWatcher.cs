@@ -447,16 +447,16 @@ namespace EvriTro
 			// cleared so OnExited sees only files added since.
 			if (filesToProtect != null && filesToProtect.Count > 0)
 			{
-				if (Program.Log.IsDebugEnabled)
-				{
-					string[] files = new string[filesToProtect.Count];
-					filesToProtect.CopyTo(files, 0);
-					Program.Log.Debug("Writing files into LiveBackup: [{0}]", string.Join("; ", files));
-				}
 				// ProtectEngine adds to the same list from watcher threads under this lock, so no
-				// name is added between the writes and the Clear.
+				// name is added between the copy, the writes and the Clear.
 				lock (filesToProtect)
 				{
+					if (Program.Log.IsDebugEnabled)
+					{
+						string[] files = new string[filesToProtect.Count];
+						filesToProtect.CopyTo(files, 0);
+						Program.Log.Debug("Writing files into LiveBackup: [{0}]", string.Join("; ", files));
+					}
 					foreach (string file in filesToProtect)
 					{
 						LiveProtect.WriteFileIntoLiveBackup(file, Program.Login);
@@ -495,11 +495,14 @@ namespace EvriTro
 			if (filesToProtect != null && filesToProtect.Count > 0)
 			{
 				Program.Log.Info("Not all files were protected");
-				if (Program.Log.IsWarnEnabled)
+				lock (filesToProtect)
 				{
-					string[] files = new string[filesToProtect.Count];
-					filesToProtect.CopyTo(files, 0);
-					Program.Log.Warn("The following were not protected: [{0}]", string.Join("; ", files));
+					if (Program.Log.IsWarnEnabled)
+					{
+						string[] files = new string[filesToProtect.Count];
+						filesToProtect.CopyTo(files, 0);
+						Program.Log.Warn("The following were not protected: [{0}]", string.Join("; ", files));
+					}
 				}
 				Start();
 			}
