@@ -5,7 +5,6 @@ using System.IO;
 using System.Diagnostics;
 using System.Threading;
 using VALSAFENOnlineBackup.Common;
-using VALSAFENFileChangedEventArgs = System.IO.FileSystemEventArgs;
 using System.Linq;
 
 namespace EvriTro
@@ -132,7 +131,7 @@ namespace EvriTro
 
 		#region EVENT CALLBACKS...
 
-		private void OnFileChanged(object sender, VALSAFENFileChangedEventArgs args)
+		private void OnFileChanged(object sender, FileSystemEventArgs args)
 		{
 			// No event assigned
 			if (FileModified == null)
@@ -190,7 +189,7 @@ namespace EvriTro
 			FileModified(eArgs);
 		}
 
-		private void OnFileDeleted(object sender, VALSAFENFileChangedEventArgs args)
+		private void OnFileDeleted(object sender, FileSystemEventArgs args)
 		{
 			// No event assigned
 			if (FileRemoved == null)
