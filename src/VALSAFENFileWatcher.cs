@@ -110,7 +110,6 @@ namespace EvriTro
 
 		public void UnwatchFile(string fileName)
 		{
-			FileSystemWatcher fswRemoved = null;
 			lock (_watchedFiles)
 			{
 				foreach (string file in _watchedFiles.Keys)
@@ -119,7 +118,7 @@ namespace EvriTro
 					// before the changed collection is enumerated again.
 					if (file.ToLower() != fileName.ToLower())
 						continue;
-					fswRemoved = (FileSystemWatcher)_watchedFiles[file];
+					var fswRemoved = (FileSystemWatcher)_watchedFiles[file];
 					fswRemoved.EnableRaisingEvents = false;
 					_watchedFiles.Remove(file);
 					break;
