@@ -45,7 +45,7 @@ namespace EvriTro
 		/// </summary>
 		public FrmMain()
 		{
-			// Required для поддержки конструктора
+			// Required for Designer support
 			InitializeComponent();
 
 			Icon = new Icon(ApplicationSettings.LiveProtectIcon);
